@@ -412,9 +412,9 @@ namespace Agilent.API.N6030A.IviConfigStore
                 newDriverSession.Description = "Agilent "+model+" on LAN: "+ip;
                 newDriverSession.SoftwareModule = module;
                 try{
-                    // The hardware asset is looked up under the session name. If no asset has that
-                    // name, the indexer throws and this session is logged and skipped.
-                    newDriverSession.HardwareAsset = m_cs.HardwareAssets[newDriverSession.Name];
+                    // The hardware asset is looked up under the name AddHardwareAssets gave it. If no
+                    // asset has that name, the indexer throws and this session is logged and skipped.
+                    newDriverSession.HardwareAsset = m_cs.HardwareAssets[m_prefix+"_"+r.Name];
                     m_cs.DriverSessions.Add(newDriverSession);
                     m_log.Add("Added "+newDriverSession.Name+" Driver Session to Configuration Store");
                 }catch(Exception e){
@@ -523,8 +523,9 @@ namespace Agilent.API.N6030A.IviConfigStore
             for(int i=1; i<=count; i++)
             {
                 IviLogicalName ln = m_cs.LogicalNames[i];
-                // Names starting with the short prefix or with "UNKNOWN" are removed.
-                if (ln.Name.StartsWith(m_shortPrefix) || ln.Name.StartsWith("UNKNOWN"))
+                // Names starting with the short prefix, or with the manufacturer prefix and
+                // "UNKNOWN" as AddLogicalNames names a unit that does not answer, are removed.
+                if (ln.Name.StartsWith(m_shortPrefix) || ln.Name.StartsWith(m_mfrPrefix+"UNKNOWN"))
                     list.Add(ln.Name);
             }
             if (list.Count==0)

@@ -280,7 +280,7 @@ namespace Agilent.API.N6030A.IviConfigStore
                 IviHardwareAssetClass newHwAsset = new IviHardwareAssetClass();
                 // The asset name is the full prefix, an underscore, then the resource name, e.g.
                 // "ABCDEFGH_unit1".
-                newHwAsset.Name = m_prefix+"_"+r.Name;
+                newHwAsset.Name = HardwareAssetName(r);
                 newHwAsset.Description = "Agilent N8241A on LAN: "+ip;
                 newHwAsset.IOResourceDescriptor = ip;
                 try{
@@ -343,6 +343,11 @@ namespace Agilent.API.N6030A.IviConfigStore
                 }
                 return list;
             }
+        }
+
+        string HardwareAssetName(N6030AResource r)
+        {
+            return m_prefix+"_"+r.Name;
         }
 
         string DriverSessionName(N6030AResource r)
@@ -414,7 +419,7 @@ namespace Agilent.API.N6030A.IviConfigStore
                 try{
                     // The hardware asset is looked up under the name AddHardwareAssets gave it. If no
                     // asset has that name, the indexer throws and this session is logged and skipped.
-                    newDriverSession.HardwareAsset = m_cs.HardwareAssets[m_prefix+"_"+r.Name];
+                    newDriverSession.HardwareAsset = m_cs.HardwareAssets[HardwareAssetName(r)];
                     m_cs.DriverSessions.Add(newDriverSession);
                     m_log.Add("Added "+newDriverSession.Name+" Driver Session to Configuration Store");
                 }catch(Exception e){

@@ -160,8 +160,9 @@ namespace Agilent.API.N6030A.IviConfigStore.Tests
             util.RemoveLogicalNames();
             util.RemoveDriverSessions();
             util.Update();
-            Assert.Equal(0, Saved().LogicalNames.Count);
-            Assert.Equal(0, Saved().DriverSessions.Count);
+            IviConfigStoreClass saved = Saved();
+            Assert.Equal(0, saved.LogicalNames.Count);
+            Assert.Equal(0, saved.DriverSessions.Count);
         }
 
         [Fact]

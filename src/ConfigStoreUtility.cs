@@ -101,9 +101,15 @@ namespace Agilent.API.N6030A.IviConfigStore
             try{
                 N6030ASession session = (N6030ASession)r.CreateSession();
                 session.Open();
-                serial = session.Flash.UtilityArea.Name;
-                model= session.Flash.Page1.ModelNumber;
-                session.Close();
+                try
+                {
+                    serial = session.Flash.UtilityArea.Name;
+                    model= session.Flash.Page1.ModelNumber;
+                }
+                finally
+                {
+                    session.Close();
+                }
             }
             catch
             {

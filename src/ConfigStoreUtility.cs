@@ -198,11 +198,11 @@ namespace Agilent.API.N6030A.IviConfigStore
             // listed. AddSoftwareModule then looks them up by name, version and type, so they must
             // be present by the time it runs.
             try{
-                ((IIviPublishedAPICollection)m_cs.PublishedAPIs).Add(driverAPI);
+                m_cs.PublishedAPIs.Add(driverAPI);
             }catch{}
 
             try{
-                ((IIviPublishedAPICollection)m_cs.PublishedAPIs).Add(fgenAPI);
+                m_cs.PublishedAPIs.Add(fgenAPI);
             }catch{}
         }
 
@@ -511,7 +511,7 @@ namespace Agilent.API.N6030A.IviConfigStore
                     // The lookup uses the same name AddDriverSessions gave the session, so driver
                     // sessions must be added before logical names.
                     IviDriverSession newDriverSession = m_cs.DriverSessions[driverSessionName];
-                    logName.Session = (IviSession)newDriverSession;
+                    logName.Session = newDriverSession;
                     m_cs.LogicalNames.Add(logName);
                     m_log.Add("Name: "+logName.Name + " added for Driver Session "+newDriverSession.Name);
                }catch(Exception e){

@@ -67,11 +67,6 @@ namespace Ivi.ConfigServer.Interop
         IviSession Session { get; set; }
     }
 
-    public interface IIviPublishedAPICollection
-    {
-        void Add(IviPublishedAPI api);
-    }
-
     /// <summary>
     /// Entries indexed from 1 to Count and by name. Add throws when an entry with the same key is
     /// there, Remove and the indexers throw when none fits.
@@ -142,7 +137,7 @@ namespace Ivi.ConfigServer.Interop
     /// <summary>
     /// Published APIs are keyed by name, version and type.
     /// </summary>
-    public class IviPublishedAPICollection : IviCollection<IviPublishedAPI>, IIviPublishedAPICollection
+    public class IviPublishedAPICollection : IviCollection<IviPublishedAPI>
     {
         public IviPublishedAPI this[string name, int major, int minor, string type]
         {

@@ -137,8 +137,6 @@ namespace Agilent.API.N6030A.IviConfigStore
             string model, serial;
             foreach(N6030AResource r in m_arbList)
             {
-                model = null;
-                serial = null;
                 GetArbInfo(r, out model, out serial);
                 // Each log line holds model, serial and the first two address parts of the
                 // resource.

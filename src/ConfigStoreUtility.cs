@@ -508,10 +508,10 @@ namespace Agilent.API.N6030A.IviConfigStore
                 try{
                     // The lookup uses the same name AddDriverSessions gave the session, so driver
                     // sessions must be added before logical names.
-                    IviDriverSession newDriverSession = m_cs.DriverSessions[driverSessionName];
-                    logName.Session = newDriverSession;
+                    IviDriverSession driverSession = m_cs.DriverSessions[driverSessionName];
+                    logName.Session = driverSession;
                     m_cs.LogicalNames.Add(logName);
-                    m_log.Add("Name: "+logName.Name + " added for Driver Session "+newDriverSession.Name);
+                    m_log.Add("Name: "+logName.Name + " added for Driver Session "+driverSession.Name);
                }catch(Exception e){
                     m_log.Add("Could not add Name "+logName.Name+" for Driver Session "+driverSessionName+":");
                     m_log.Add(e.Message);
